@@ -119,8 +119,9 @@ namespace frep
 
         static void DoReplace(string path, string wildcard, string searchfor, string replacewith, bool recursive, bool linemode)
         {
-            // Subfolders are handled before this folder's own files.
-            if (recursive)
+            // Subfolders are handled before this folder's own files. A name without '*' is read
+            // against the current directory alone, so it takes in no subfolders.
+            if (recursive && wildcard.Contains("*"))
             {
                 foreach (var d in Directory.GetDirectories(path))
                 {
@@ -159,22 +160,24 @@ namespace frep
                                 allLines[l] = replacewith;
                             }
                         }
-                        // The file is rewritten with the detected encoding whether or not any line
-                        // matched.
-                        File.WriteAllLines(f, allLines, encoding);
-                        if (found) totalCount++;
+                        // Only a file with a matching line is rewritten, with the detected encoding.
+                        if (found)
+                        {
+                            File.WriteAllLines(f, allLines, encoding);
+                            totalCount++;
+                        }
                     }
                     else
                     {
                         var allText = File.ReadAllText(f, encoding);
-                        // This only decides whether the file counts. Replace below handles every
+                        // This decides whether the file counts and is rewritten. Replace handles every
                         // occurrence in the file.
                         if (allText.Contains(searchfor))
                         {
                             WriteIn(ConsoleColor.Yellow, $"Found \"{searchfor}\" in \"{Path.GetFileName(f)}\".");
                             totalCount++;
+                            File.WriteAllText(f, allText.Replace(searchfor, replacewith), encoding);
                         }
-                        File.WriteAllText(f, allText.Replace(searchfor, replacewith), encoding);
                     }
                 }
                 catch (Exception ex)

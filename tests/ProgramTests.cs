@@ -81,6 +81,11 @@ namespace frep.Tests
             Assert.Equal("old", File.ReadAllText(inner));
             Run(dir, "*.txt", "old", "new", "-r");
             Assert.Equal("new", File.ReadAllText(inner));
+
+            // A name without '*' is read against the current folder and replaced there once.
+            File.WriteAllText(Path.Combine(dir, "a.txt"), "old");
+            Assert.Contains("frep finished. 1 total", Run(dir, "a.txt", "old", "old new", "-r"));
+            Assert.Equal("old new", File.ReadAllText(Path.Combine(dir, "a.txt")));
         }
 
         [Fact]
